@@ -36,7 +36,7 @@ public class ColorManager : MonoBehaviour
     public string TargetName;
     string[] currentTargetUrl;
 
-    private string urlFor3DColor = "https://uatapi.colouring.example/api/VT3DColouring/3DTrackersObjects/0";
+    public string urlFor3DColor = "https://uatapi.colouring.example/api/VT3DColouring/3DTrackersObjects/0";
     private string authorizationKey = "bearer YOUR_ACCESS_TOKEN";
     private string contentType = "application/x-www-form-urlencoded";
 
