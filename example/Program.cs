@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Vuforia;
@@ -65,6 +66,28 @@ public static class Program
         PlayerLoop.Frame();
     }
 
+    public static void FindPage(ColorManager colorManager, TrackableBehaviour page)
+    {
+        page.SetStatus(TrackableBehaviour.Status.TRACKED);
+        PlayerLoop.Frame();
+        RenderTexture picture = colorManager.RegionPrefab.GetComponentInChildren<Camera>().targetTexture;
+        for (int i = 0; i < picture.pixels.Length; i++)
+        {
+            picture.pixels[i] = new Color((float)(i % picture.width) / picture.width, (float)(i / picture.width) / picture.height, 0.5f, 1);
+        }
+    }
+
+    public static void ShowPage(ColorManager colorManager, TrackableBehaviour page)
+    {
+        FindPage(colorManager, page);
+        RunFrames(() => colorManager.model && colorManager.model.transform.localScale.x == colorManager.modelsize);
+    }
+
+    public static Texture2D Capture(GameObject model)
+    {
+        return (Texture2D)model.GetComponentsInChildren<MeshRenderer>().First(r => r.CompareTag("RegionCapturePlane")).sharedMaterial.GetTexture("_MainTex");
+    }
+
     static void Main(string[] args)
     {
         string dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Colouring");
@@ -73,6 +96,15 @@ public static class Program
         foreach (TrackableBehaviour page in TrackerManager.Instance.GetStateManager().GetTrackableBehaviours())
         {
             Console.WriteLine("Page loaded: " + page.name + ", tag " + page.gameObject.tag + ", size " + page.GetComponent<ImageTargetBehaviour>().GetSize() + ", handled: " + (bool)page.GetComponent<TrackingHandler>());
+        }
+        foreach (TrackableBehaviour page in TrackerManager.Instance.GetStateManager().GetTrackableBehaviours())
+        {
+            ShowPage(colorManager, page);
+            GameObject model = colorManager.model;
+            Console.WriteLine("Shown: " + model.name + ", texture " + Capture(model).width + "x" + Capture(model).height + ", scale " + model.transform.localScale
+                + ", parent " + model.transform.parent.name + ", sound playing: " + UnityEngine.Object.FindObjectOfType<AudioSource>().isPlaying);
+            colorManager.CloseAndReset("close");
+            Console.WriteLine("Closed: model gone: " + !model + ", tracking on: " + TrackerManager.Instance.GetTracker<ObjectTracker>().IsActive);
         }
         api.Stop();
     }

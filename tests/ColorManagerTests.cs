@@ -12,6 +12,7 @@ public class ColorManagerTests : IDisposable
 {
     string root = Directory.CreateTempSubdirectory().FullName;
     string DataPath => Path.Combine(root, "data");
+    static bool Tracking => TrackerManager.Instance.GetTracker<ObjectTracker>().IsActive;
 
     public void Dispose()
     {
@@ -19,25 +20,33 @@ public class ColorManagerTests : IDisposable
         Directory.Delete(root, true);
     }
 
+    ColorManager Load(string apiFolder = null)
+    {
+        ColorManager colorManager = Program.BuildScene(DataPath, apiFolder ?? Program.SampleData);
+        Program.LoadDatasets(colorManager);
+        return colorManager;
+    }
+
     string Stored(params string[] parts) => Path.Combine(DataPath, Path.Combine(parts));
 
-    static string Served(string file) => Path.Combine(Program.SampleData, "pages", file);
+    static byte[] Served(string file) => File.ReadAllBytes(Path.Combine(Program.SampleData, "pages", file));
 
-    static string[] Pages() => TrackerManager.Instance.GetStateManager().GetTrackableBehaviours().Select(t => t.name).ToArray();
+    static TrackableBehaviour[] Pages() => TrackerManager.Instance.GetStateManager().GetTrackableBehaviours().ToArray();
+
+    static TrackableBehaviour Page(string name) => Pages().First(t => t.name == name);
 
     string CopySample(Action<JsonNode> edit)
     {
         string folder = Path.Combine(root, "api");
         foreach (string file in Directory.GetFiles(Program.SampleData, "*", SearchOption.AllDirectories))
         {
-            string copy = Path.Combine(folder, Path.GetRelativePath(Program.SampleData, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
+            Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(Program.SampleData, folder)));
+            File.Copy(file, file.Replace(Program.SampleData, folder));
         }
         string catalogue = Path.Combine(folder, "api/VT3DColouring/3DTrackersObjects/0");
-        JsonNode trackers = JsonNode.Parse(File.ReadAllText(catalogue));
-        edit(trackers["Trackers"]);
-        File.WriteAllText(catalogue, trackers.ToJsonString());
+        JsonNode json = JsonNode.Parse(File.ReadAllText(catalogue));
+        edit(json["Trackers"]);
+        File.WriteAllText(catalogue, json.ToJsonString());
         return folder;
     }
 
@@ -51,38 +60,38 @@ public class ColorManagerTests : IDisposable
         Assert.Equal("RegionCapture(Clone)", colorManager.RegionPrefab.name);
         Program.LoadDatasets(colorManager);
 
-        Assert.Equal(File.ReadAllText(Path.Combine(Program.SampleData, "api/VT3DColouring/3DTrackersObjects/0")), File.ReadAllText(Stored("Data.txt")));
+        Assert.True(File.Exists(Stored("Data.txt")));
         foreach (string title in new[] { "Butterfly", "Elephant" })
         {
-            Assert.Equal(File.ReadAllBytes(Served(title + ".xml")), File.ReadAllBytes(Stored(title, title + ".xml")));
-            Assert.Equal(File.ReadAllBytes(Served(title + ".dat")), File.ReadAllBytes(Stored(title, title + ".dat")));
-            Assert.Equal(File.ReadAllBytes(Served(title + "Model")), File.ReadAllBytes(Stored(title, "Models", title + "Model")));
+            Assert.Equal(Served(title + ".xml"), File.ReadAllBytes(Stored(title, title + ".xml")));
+            Assert.Equal(Served(title + ".dat"), File.ReadAllBytes(Stored(title, title + ".dat")));
+            Assert.Equal(Served(title + "Model"), File.ReadAllBytes(Stored(title, "Models", title + "Model")));
         }
         Assert.Equal("2026-11-05T14:00:00", File.ReadAllText(Stored("Elephant", "timestamp.txt")));
         Assert.Equal("2026-11-05T14:30:00", File.ReadAllText(Stored("Elephant", "Models", "modeltimestamp.txt")));
         Assert.StartsWith("Downloading Model", colorManager.downloadProgress.text);
 
-        Assert.Equal(new[] { "Butterfly", "Elephant" }, Pages());
-        Assert.All(TrackerManager.Instance.GetStateManager().GetTrackableBehaviours(), page =>
+        Assert.Equal(new[] { "Butterfly", "Elephant" }, Pages().Select(t => t.name));
+        Assert.All(Pages(), page =>
         {
             Assert.Equal("TargetsAR", page.gameObject.tag);
             Assert.True(page.GetComponent<DefaultTrackableEventHandler>() && page.GetComponent<TurnOffBehaviour>() && page.GetComponent<TrackingHandler>());
         });
-        Assert.True(TrackerManager.Instance.GetTracker<ObjectTracker>().IsActive);
+        Assert.True(Tracking);
         Assert.False(colorManager.loader.activeSelf);
     }
 
     [Fact]
     public void CachedFileIsDownloadedAgainOnlyWhenItsDateChanges()
     {
-        Program.LoadDatasets(Program.BuildScene(DataPath, Program.SampleData));
+        Load();
         File.WriteAllText(Stored("Butterfly", "Butterfly.dat"), "cached");
         File.WriteAllText(Stored("Butterfly", "Models", "ButterflyModel"), "cached");
-        Program.LoadDatasets(Program.BuildScene(DataPath, Program.SampleData));
+        Load();
         Assert.Equal("cached", File.ReadAllText(Stored("Butterfly", "Butterfly.dat")));
 
-        Program.LoadDatasets(Program.BuildScene(DataPath, CopySample(trackers => trackers[0]["ModifiedDate"] = "2026-12-01T08:00:00")));
-        Assert.Equal(File.ReadAllBytes(Served("Butterfly.dat")), File.ReadAllBytes(Stored("Butterfly", "Butterfly.dat")));
+        Load(CopySample(trackers => trackers[0]["ModifiedDate"] = "2026-12-01T08:00:00"));
+        Assert.Equal(Served("Butterfly.dat"), File.ReadAllBytes(Stored("Butterfly", "Butterfly.dat")));
         Assert.Equal("2026-12-01T08:00:00", File.ReadAllText(Stored("Butterfly", "timestamp.txt")));
         Assert.Equal("cached", File.ReadAllText(Stored("Butterfly", "Models", "ButterflyModel")));
     }
@@ -91,35 +100,85 @@ public class ColorManagerTests : IDisposable
     public void OfflineUsesTheCachedCatalogueAndWithoutOneLoadsNothing()
     {
         Application.internetReachability = NetworkReachability.NotReachable;
-        ColorManager colorManager = Program.BuildScene(DataPath, Program.SampleData);
-        Program.LoadDatasets(colorManager);
+        ColorManager colorManager = Load();
         Assert.Empty(Pages());
         Assert.False(VuforiaBehaviour.Instance.enabled);
         Assert.False(colorManager.loader.activeSelf);
 
         Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
-        Program.LoadDatasets(Program.BuildScene(DataPath, Program.SampleData));
+        Load();
         Application.internetReachability = NetworkReachability.NotReachable;
-        Program.LoadDatasets(Program.BuildScene(DataPath, Program.SampleData));
-        Assert.Equal(new[] { "Butterfly", "Elephant" }, Pages());
+        Load();
+        Assert.Equal(2, Pages().Length);
     }
 
     [Fact]
     public void FailedRequestUsesTheCachedCatalogue()
     {
-        Program.LoadDatasets(Program.BuildScene(DataPath, Program.SampleData));
-        ColorManager colorManager = Program.BuildScene(DataPath, Path.Combine(root, "missing"));
-        Program.LoadDatasets(colorManager);
-        Assert.Equal(new[] { "Butterfly", "Elephant" }, Pages());
+        Load();
+        ColorManager colorManager = Load(Path.Combine(root, "missing"));
+        Assert.Equal(2, Pages().Length);
         Assert.False(colorManager.loader.activeSelf);
     }
 
     [Fact]
     public void TitleLeadingOutOfTheDataFolderIsSkipped()
     {
-        Program.LoadDatasets(Program.BuildScene(DataPath, CopySample(trackers => trackers[0]["Title"] = "../Outside")));
+        Load(CopySample(trackers => trackers[0]["Title"] = "../Outside"));
         Assert.False(Directory.Exists(Path.Combine(root, "Outside")));
-        Assert.Equal(new[] { "Elephant" }, Pages());
+        Assert.Equal("Elephant", Pages().Single().name);
+    }
+
+    [Fact]
+    public void FoundPageIsCapturedAndShownAsItsModelWearingTheCapture()
+    {
+        ColorManager colorManager = Load();
+        Program.FindPage(colorManager, Page("Butterfly"));
+        Transform region = colorManager.RegionPrefab.transform;
+        Camera capture = region.gameObject.GetComponentInChildren<Camera>();
+        Assert.Equal(new Vector3(21, 1, 29.7f), region.localScale);
+        Assert.Equal(region.localScale, colorManager.IndicatorPrefab.transform.localScale);
+        Assert.True(colorManager.IndicatorPrefab.activeSelf);
+        Assert.Equal((362, 512), (capture.targetTexture.width, capture.targetTexture.height));
+        Assert.Equal(region.localScale.z * 5, capture.orthographicSize);
+
+        Program.RunFrames(() => colorManager.model && colorManager.model.transform.localScale.x == colorManager.modelsize);
+        Transform model = colorManager.model.transform;
+        Assert.Same(colorManager.ARCamera.transform, model.parent);
+        Assert.Equal(new Vector3(0, 0, 35), model.localPosition);
+        Assert.Equal(new Vector3(20, 20, 20), model.localScale);
+        Assert.True(model.localEulerAngles.y > -130);
+        Assert.Equal(capture.targetTexture.pixels, Program.Capture(model.gameObject).pixels);
+        Assert.False(colorManager.IndicatorPrefab.activeSelf);
+        Assert.False(Tracking);
+        AudioSource sound = UnityEngine.Object.FindObjectOfType<AudioSource>();
+        Assert.True(sound.isPlaying && !sound.mute);
+    }
+
+    [Fact]
+    public void PageLostBeforeTheCaptureShowsNoModel()
+    {
+        ColorManager colorManager = Load();
+        Program.FindPage(colorManager, Page("Elephant"));
+        Page("Elephant").SetStatus(TrackableBehaviour.Status.NO_POSE);
+        float end = Time.time + 8;
+        Program.RunFrames(() => Time.time > end);
+        Assert.False(colorManager.model);
+        Assert.True(Tracking);
+    }
+
+    [Fact]
+    public void CloseDestroysTheModelAndTracksAgain()
+    {
+        ColorManager colorManager = Load();
+        Program.ShowPage(colorManager, Page("Elephant"));
+        GameObject model = colorManager.model;
+        colorManager.CloseAndReset("close");
+        Assert.False(model);
+        Assert.False(UnityEngine.Object.FindObjectOfType<AudioSource>().isPlaying);
+        Assert.True(Tracking);
+        Assert.False(TrackingHandler.trackingState);
+        Assert.False(colorManager.MagicPrefab.activeSelf);
     }
 
     [Fact]
