@@ -243,8 +243,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
     }
 
     public class Material : Object
