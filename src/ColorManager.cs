@@ -162,9 +162,10 @@ public class ColorManager : MonoBehaviour
                     {
                         Debug.Log("Connection Failed ******************");
                         targetTimestamp = File.ReadAllText(outputPath + "/timestamp.txt");
+                        break;
                     }
                 }
-                File.WriteAllText(outputPath + "/timestamp.txt", timeStamp);
+                File.WriteAllText(outputPath + "/timestamp.txt", targetTimestamp);
             }
         }
     }

@@ -90,10 +90,16 @@ public class ColorManagerTests : IDisposable
         Load();
         Assert.Equal("cached", File.ReadAllText(Stored("Butterfly", "Butterfly.dat")));
 
-        Load(CopySample(trackers => trackers[0]["ModifiedDate"] = "2026-12-01T08:00:00"));
+        Load(CopySample(trackers =>
+        {
+            trackers[0]["ModifiedDate"] = "2026-12-01T08:00:00";
+            trackers[1]["ModifiedDate"] = "2026-12-01T08:00:00";
+            trackers[1]["XMLFilePath"] += "-missing";
+        }));
         Assert.Equal(Served("Butterfly.dat"), File.ReadAllBytes(Stored("Butterfly", "Butterfly.dat")));
         Assert.Equal("2026-12-01T08:00:00", File.ReadAllText(Stored("Butterfly", "timestamp.txt")));
         Assert.Equal("cached", File.ReadAllText(Stored("Butterfly", "Models", "ButterflyModel")));
+        Assert.Equal("2026-11-05T14:00:00", File.ReadAllText(Stored("Elephant", "timestamp.txt")));
     }
 
     [Fact]
