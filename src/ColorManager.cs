@@ -90,6 +90,10 @@ public class ColorManager : MonoBehaviour
                     trackerDataClass = JsonUtility.FromJson<TrackerDataClass>(temp);
                     StartVuforia();
                 }
+                else
+                {
+                    HideLoader();
+                }
             }
             else
             {
@@ -326,6 +330,10 @@ public class ColorManager : MonoBehaviour
             TextureResolutionY = TextureResolution;
         }
 
+        if (CameraOutputTexture1)
+        {
+            Destroy(CameraOutputTexture1);
+        }
         CameraOutputTexture1 = new RenderTexture(TextureResolutionX, TextureResolutionY, 0);
         CameraOutputTexture1.Create();
         RenderCamera.targetTexture = CameraOutputTexture1;
@@ -444,6 +452,10 @@ public class ColorManager : MonoBehaviour
 
     public void CloseModel()
     {
+        if (model)
+        {
+            Destroy(colorMaterial.GetTexture("_MainTex"));
+        }
         Destroy(model);
         coloruiManager.StopSound();
         EnableTracking();
