@@ -226,7 +226,7 @@ public class ColorManager : MonoBehaviour
                     Debug.Log("Connection Failed ******************");
                     modelTimestamp = File.ReadAllText(outputPath + "/modeltimestamp.txt");
                 }
-                File.WriteAllText(outputPath + "/modeltimestamp.txt", modelTimestamp.ToString());
+                File.WriteAllText(outputPath + "/modeltimestamp.txt", modelTimestamp);
             }
         }
     }
@@ -268,8 +268,7 @@ public class ColorManager : MonoBehaviour
                     continue;
                 }
                 DataSet dataset = objectTracker.CreateDataSet();
-                string fileName = path;
-                if (dataset.Load(fileName, VuforiaUnity.StorageType.STORAGE_ABSOLUTE))
+                if (dataset.Load(path, VuforiaUnity.StorageType.STORAGE_ABSOLUTE))
                 {
                     objectTracker.Stop();
                     if (!objectTracker.ActivateDataSet(dataset))
@@ -398,8 +397,7 @@ public class ColorManager : MonoBehaviour
         string[] prefabNames = assetBundle.GetAllAssetNames();
         Debug.Log("PrefabName :" + prefabNames[0]);
 
-        string asset = prefabNames[0];
-        GameObject Prefab = assetBundle.LoadAsset<GameObject>(asset);
+        GameObject Prefab = assetBundle.LoadAsset<GameObject>(prefabNames[0]);
 
         var MeshRendererObjects = Prefab.GetComponentsInChildren<MeshRenderer>();
         foreach (var meshObj in MeshRendererObjects)
